@@ -47,7 +47,7 @@ namespace Microsoft.Win32
         {
             RegistrySecurity security = new RegistrySecurity();
             if (File.Exists(SecurityFile))
-                security.SetSecurityDescriptorSddlForm(File.ReadAllText(SecurityFile));
+                security.SetSecurityDescriptorSddlForm(File.ReadAllText(SecurityFile).Trim());
             return security;
         }
 
