@@ -23,13 +23,14 @@ namespace FixADataRegKey
             softwareKeyPermissionRuleSet = softwareKeyPermissions.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
          
             // The key we actually want to give perms to.
-            RegistryKey accessDataKey = software.OpenSubKey("AccessData", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions);
+            RegistryKey accessDataKey = software.OpenSubKey("AccessData", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions | RegistryRights.ReadPermissions);
             if (accessDataKey != null)
             {
                 if (checkForAlreadyHasAdminSystemRights(accessDataKey))
                     // Check if this has been run before..if so, exit...
                     return;
                 // The fix starts at the top key itself, then descends through its children.
+                accessDataKey.Close();
                 accessDataKey = openSubKeyWithRights(software, "Accessdata");
 
                 // We have to do this for sub-folders of AccessData recursively
@@ -49,6 +50,7 @@ namespace FixADataRegKey
                 // than aborting the walk.
                 RegistryKey subKey = openSubKeyWithRights(key, subkey);
                 recursivelyGivePermissions(subKey);
+                if (subKey != null) subKey.Close();
             }
         }
 
@@ -97,8 +99,8 @@ namespace FixADataRegKey
             RegistryKey accessDataKey = null;
             try
             {
-                // Open the key with the right to change its permissions first.
-                accessDataKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions);
+                // Open the key with the rights to read and change its permissions first.
+                accessDataKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions | RegistryRights.ReadPermissions);
                 if (accessDataKey == null)
                 {
                     // Key wasn't found
@@ -109,12 +111,14 @@ namespace FixADataRegKey
                     grantPermissions(accessDataKey);  //Rewrite the key's permissions with the proper desired rights.
                     // Reopened with FullControl after the new rules are written, since the handle
                     // opened with ChangePermissions cannot enumerate subkeys for the recursion.
+                    accessDataKey.Close();
                     accessDataKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                         
                 }
             }
             catch (Exception ex) {
                 System.Console.WriteLine("There was a problem obtaining subkey from the registry:" + subKeyName + " --> " + ex.Message);
+                accessDataKey = null;
             }
             return accessDataKey;
         }

@@ -59,8 +59,10 @@ namespace FixADataRegKey.Tests
         [Fact]
         public void AddsSoftwareRulesToAccessDataAndEveryKeyBelow()
         {
-            string root = Tree("AccessData", null, "AccessData/A", "D:(A;;KR;;;WD)", "AccessData/A/A1", null, "AccessData/B", null);
-            Run(root);
+            string root = Tree("AccessData", null, "AccessData/A", "D:(A;;KR;;;WD)", "AccessData/A/A1", null, "AccessData/B", null,
+                "AccessData/Unreadable", "not a descriptor", "AccessData/Unreadable/Below", null);
+            Assert.Contains("There was a problem obtaining subkey from the registry:Unreadable", Run(root));
+            Assert.Null(Sddl(root, "AccessData/Unreadable/Below"));
             foreach (string key in new[] { "AccessData", "AccessData/A", "AccessData/A/A1", "AccessData/B" })
                 AssertHasSoftwareRules(Sddl(root, key));
             Assert.Contains("(A;;KR;;;WD)", Sddl(root, "AccessData/A"));
