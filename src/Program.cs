@@ -64,12 +64,12 @@ namespace FixADataRegKey
                 RegistrySecurity secObj = key.GetAccessControl();
                 AuthorizationRuleCollection acrs =
                             secObj.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
-                foreach (RegistryAccessRule staffEntry in acrs)
+                foreach (RegistryAccessRule accessRule in acrs)
                 {
-                    string Username = staffEntry.IdentityReference.Translate(typeof(System.Security.Principal.NTAccount)).Value;
+                    string Username = accessRule.IdentityReference.Translate(typeof(System.Security.Principal.NTAccount)).Value;
                     // Counts as full control when both ExecuteKey and WriteKey flags are set, not
                     // only when the FullControl right itself is granted.
-                    bool FullControl = (staffEntry.RegistryRights.HasFlag(RegistryRights.ExecuteKey) && staffEntry.RegistryRights.HasFlag(RegistryRights.WriteKey));
+                    bool FullControl = (accessRule.RegistryRights.HasFlag(RegistryRights.ExecuteKey) && accessRule.RegistryRights.HasFlag(RegistryRights.WriteKey));
 
                     // Matches by substring of the translated account name, so any account whose
                     // name contains "system" or "administrators" also qualifies.
