@@ -96,43 +96,43 @@ namespace FixADataRegKey
 
         private static RegistryKey openSubKeyWithRights(RegistryKey key, string subKeyName)
         {
-            RegistryKey accessDataKey = null;
+            RegistryKey subKey = null;
             try
             {
                 // Open the key with the rights to read and change its permissions first.
-                accessDataKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions | RegistryRights.ReadPermissions);
-                if (accessDataKey == null)
+                subKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions | RegistryRights.ReadPermissions);
+                if (subKey == null)
                 {
                     // Key wasn't found
                     return null;
                 }
                 else
                 {
-                    grantPermissions(accessDataKey);  //Rewrite the key's permissions with the proper desired rights.
+                    grantPermissions(subKey);  //Rewrite the key's permissions with the proper desired rights.
                     // Reopened with FullControl after the new rules are written, since the handle
                     // opened with ChangePermissions cannot enumerate subkeys for the recursion.
-                    accessDataKey.Close();
-                    accessDataKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    subKey.Close();
+                    subKey = key.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                         
                 }
             }
             catch (Exception ex) {
                 System.Console.WriteLine("There was a problem obtaining subkey from the registry:" + subKeyName + " --> " + ex.Message);
-                accessDataKey = null;
+                subKey = null;
             }
-            return accessDataKey;
+            return subKey;
         }
 
         private static void grantPermissions(RegistryKey key)
         {
-            RegistrySecurity accessDataKeySec = key.GetAccessControl();
+            RegistrySecurity keySecurity = key.GetAccessControl();
             foreach (RegistryAccessRule ar in softwareKeyPermissionRuleSet)
             {
                 try
                 {
                     // Each rule is added on its own so one rejected rule is logged without
                     // stopping the rest.
-                    accessDataKeySec.AddAccessRule(ar);
+                    keySecurity.AddAccessRule(ar);
                 }
                 catch (Exception ex) {
                     System.Console.WriteLine("There was a problem while adding Registry Access Rule:"+ex.Message);
@@ -140,7 +140,7 @@ namespace FixADataRegKey
             }
             // Nothing is written until all rules are merged; existing rules on the key are kept
             // alongside the added ones.
-            key.SetAccessControl(accessDataKeySec);
+            key.SetAccessControl(keySecurity);
 
         }
     }
