@@ -90,7 +90,7 @@ namespace FixADataRegKey
 
             // True only when both a system rule and an administrators rule with those flags were
             // found.
-            return (FoundAdminPermissions ? FoundSystemPermissions : false);
+            return FoundAdminPermissions && FoundSystemPermissions;
 
         }
 
